@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
-using NDesk.Options;
+using Mono.Options;
 
 using DimensionsTableExport.Common;
 using DimensionsTableExport.Exports;
