@@ -114,11 +114,13 @@ public class DTETests
     [Fact]
     public void XLP_WritesAWorksheetPerTableInTheOptionsFormats()
     {
+        // A table name too long for a sheet name, with a character that sheet names can't hold.
+        File.WriteAllText(_Mtd, File.ReadAllText(_Mtd).Replace("Name=\"T2\"", "Name=\"T2: satisfaction and loyalty by region\""));
         export("XLP", optionsFile("FontName", "Calibri", "PercentDecimals", 2));
 
         using (var workbook = new XLWorkbook(Path.Combine(_Dir, "Example.xlsx")))
         {
-            Assert.Equal(new[] { "T1", "T2" }, workbook.Worksheets.Select(w => w.Name));
+            Assert.Equal(new[] { "T1", "T2  satisfaction and loyalty by" }, workbook.Worksheets.Select(w => w.Name));
             IXLWorksheet sheet = workbook.Worksheet("T1");
             Assert.True(sheet.Cell("A1").Style.Font.Bold);
             Assert.Equal("Male / South", sheet.Cell("C3").GetString());

@@ -16,7 +16,7 @@ namespace DimensionsTableExport.Exports
             {
                 foreach (Table table in mtd.Tables)
                 {
-                    IXLWorksheet sheet = workbook.AddWorksheet(table.Name);
+                    IXLWorksheet sheet = workbook.AddWorksheet(XLHelper.CreateSafeSheetName(table.Name));
                     sheet.Style.Font.FontName = options.FontName;
                     sheet.Style.Font.FontSize = options.FontSize;
                     sheet.PageSetup.PageOrientation = XLPageOrientation.Landscape;
