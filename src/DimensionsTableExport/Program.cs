@@ -539,12 +539,12 @@ namespace DimensionsTableExportApp
 
             try
             {
-                DateTime checkruledue = Properties.Settings.Default.NextCheckForUpdate;
+                DateTime nextCheckDue = Properties.Settings.Default.NextCheckForUpdate;
                 int checkIntervalDays = Properties.Settings.Default.UpdateCheckIntervalDays;
 
-                if (checkruledue != DateTime.MinValue)
+                if (nextCheckDue != DateTime.MinValue)
                 {
-                    if (checkruledue > DateTime.Now)
+                    if (nextCheckDue > DateTime.Now)
                     {
                         // Not yet time for next check
                         checkForNewVersion = false;
