@@ -434,7 +434,7 @@ namespace DimensionsTableExportApp
 
                 if (! string.IsNullOrEmpty(versionMessage))
                 {
-                    Log.LogMessage("Version check", DimensionsTableExport.Common.Log.MessageType.INFORMATION, versionMessage); ;
+                    Log.LogMessage("Version check", Log.MessageType.INFORMATION, versionMessage);
                     if (_UsingForm)
                     {
                         MessageBox.Show(versionMessage, Program.MSGBOX_TITLE, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -447,7 +447,7 @@ namespace DimensionsTableExportApp
         {
             try
             {
-                Log.WriteToFile();;
+                Log.WriteToFile();
             }
             catch (Exception e2)
             {
