@@ -12,7 +12,7 @@ using DimensionsTableExport.Common;
 using DimensionsTableExport.MTDReading;
 using DimensionsTableExportApp;
 
-// DTE's jobs on a copy of Example.mtd; one class, so that the tests run one at a time (Program and Log are static).
+// DTE's exports and checks on a copy of Example.mtd; one class, so that the tests run one at a time (Program and Log are static).
 public class DTETests
 {
     private readonly string _Dir = Path.Combine(Path.GetTempPath(), "DTE.Tests", Guid.NewGuid().ToString("N"));
